@@ -406,13 +406,13 @@ namespace VelraTro.DataAccess.MongoDB
                 if (_clientSession != null)
                 {
                     return collection.Find(_clientSession, filter)
-                                     .Project(projection)
+                                     .Project<T>(projection)
                                      .ToList();
                 }
                 else
                 {
                     return collection.Find(filter)
-                                     .Project(projection)
+                                     .Project<T>(projection)
                                      .ToList();
                 }
             }

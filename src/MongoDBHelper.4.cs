@@ -73,7 +73,7 @@ namespace VelraTro.DataAccess.MongoDB
                     if (item.Value is ObjectId) propertyName = "_id";
                     items.Add
                     (
-                        Builders<T>.Filter.Eq(propertyName, item.Value is string str ? string.IsNullOrWhiteSpace(str) ? BsonNull.Value : item.Value : item.Value)
+                        Builders<T>.Filter.Eq(propertyName, item.Value is string str ? string.IsNullOrWhiteSpace(str) ? null : item.Value : item.Value)
                     );
                 }
             }
@@ -104,7 +104,7 @@ namespace VelraTro.DataAccess.MongoDB
                         if (property != null)
                             items.Add
                             (
-                                Builders<T>.Update.Set(property.Name, item.Value is string str ? string.IsNullOrWhiteSpace(str) ? BsonNull.Value : item.Value : item.Value)
+                                Builders<T>.Update.Set(property.Name, item.Value is string str ? string.IsNullOrWhiteSpace(str) ? null : item.Value : item.Value)
                             );
                     }
                 }

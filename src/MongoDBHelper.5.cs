@@ -28,12 +28,12 @@ namespace VelraTro.DataAccess.MongoDB
         /// <typeparam name="TEntity">The type of the t entity.</typeparam>
         /// <param name="fieldNames">The field names.</param>
         /// <returns>ProjectionDefinition&lt;TEntity&gt;.</returns>
-        private global::MongoDB.Driver.ProjectionDefinition<TEntity, TEntity> GetProjection<TEntity>(string fieldNames)
+        private global::MongoDB.Driver.ProjectionDefinition<TEntity> GetProjection<TEntity>(string fieldNames)
         {
             var projections = new List<global::MongoDB.Driver.ProjectionDefinition<TEntity>>();
             var type = typeof(TEntity);
             var properyFields = fieldNames.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var propery in type.GetProperties(BindingFlags.Public | BindingFlags.SetProperty))
+            foreach (var propery in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
             {
                 // Field names are matched case-insensitively against property names. Empty entries
                 // from repeated commas are dropped by the split.
@@ -62,6 +62,34 @@ namespace VelraTro.DataAccess.MongoDB
                 }
             }
             return set;
+        }
+
+        private async Task<IEnumerable<T>> ExecuteNonqueryAsync<T>(BsonDocument command, CancellationToken cancellationToken = default)
+        {
+            // A write command reads nothing back.
+            await RunCommandAsync(command, cancellationToken).ConfigureAwait(false);
+            return Enumerable.Empty<T>();
+        }
+
+        private async Task<IEnumerable<T>> ExecuteCountedAsync<T>(BsonDocument command, CancellationToken cancellationToken = default)
+        {
+            var reply = await RunCommandAsync(command, cancellationToken).ConfigureAwait(false);
+            return new[] { (T)Convert.ChangeType(BsonTypeMapper.MapToDotNetValue(reply["n"]), typeof(T)) };
+        }
+
+        private async Task<IEnumerable<T>> ExecuteAggregateAsync<T>(BsonDocument command, CancellationToken cancellationToken = default)
+        {
+            var reply = await RunCommandAsync(command, cancellationToken).ConfigureAwait(false);
+            return reply["cursor"]["firstBatch"].AsBsonArray.Select(e => global::MongoDB.Bson.Serialization.BsonSerializer.Deserialize<T>(e.AsBsonDocument)).ToList();
+        }
+
+        private async Task<BsonDocument> RunCommandAsync(BsonDocument command, CancellationToken cancellationToken)
+        {
+            // The command document runs as it stands, inside the session when one is open.
+            await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+            return _clientSession != null
+                   ? await _database.RunCommandAsync<BsonDocument>(_clientSession, command, cancellationToken: cancellationToken).ConfigureAwait(false)
+                   : await _database.RunCommandAsync<BsonDocument>(command, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
 
         #endregion Private Method
@@ -234,23 +262,6 @@ namespace VelraTro.DataAccess.MongoDB
             throw new NotSupportedException();
         }
 
-        public async Task<bool> ExistsAsync<T>(string conditions, object parameters = null, CancellationToken cancellationToken = default)
-        {
-            // Existence is derived from a full count, so the cost grows with the number of
-            // matches.
-            return (await CountAsync<T>(conditions, parameters, cancellationToken).ConfigureAwait(false)) > 0;
-        }
-
-        public async Task<bool> ExistsAsync<T>(object whereConditions, CancellationToken cancellationToken = default)
-        {
-            return (await CountAsync<T>(whereConditions, cancellationToken).ConfigureAwait(false)) > 0;
-        }
-
-        public async Task<bool> ExistsAsync<T>(Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default)
-        {
-            return (await CountAsync<T>(predicate, cancellationToken).ConfigureAwait(false)) > 0;
-        }
-
         public async Task<TResult> GetAsync<TKey, TEntity, TResult>(TKey id, CancellationToken cancellationToken = default)
         {
             var filter = GetIdFilter<TEntity>(id);
@@ -281,20 +292,6 @@ namespace VelraTro.DataAccess.MongoDB
         public Task<TResult> GetAsync<TResult>(string sql, object param = null, int? commandTimeout = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
             throw new NotSupportedException();
-        }
-
-        public async Task<TResult> GetAsync<TEntity, TResult>(Expression<Func<TEntity, bool>> predicate, string orderby = "", CancellationToken cancellationToken = default)
-        {
-            await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-
-            var collection = _database.GetCollection<TEntity>(GetTableName<TEntity>());
-
-            var task = string.IsNullOrWhiteSpace(orderby)
-                       ? collection.FindAsync<TResult>(predicate, cancellationToken: cancellationToken)
-                       : collection.FindAsync<TResult>(predicate, new global::MongoDB.Driver.FindOptions<TEntity, TResult> { Sort = Sort.FormatString(orderby, _wrapper.IgnoreCase) }, cancellationToken);
-
-            var lst = await task.ConfigureAwait(false);
-            return lst.FirstOrDefault(cancellationToken);
         }
 
         public async Task<IEnumerable<TResult>> GetListAsync<TEntity, TResult>(string conditions = "", object parameters = null, CancellationToken cancellationToken = default)
@@ -337,7 +334,7 @@ namespace VelraTro.DataAccess.MongoDB
                 conditions = "{}";
             }
 
-            var filter = Query.Deserialize<TEntity>(conditions);
+            var filter = MongoDB.Query.Deserialize<TEntity>(conditions);
 
             IAsyncCursor<TResult> result = null;
 
@@ -457,7 +454,7 @@ namespace VelraTro.DataAccess.MongoDB
             }
 
             var collection = _database.GetCollection<TEntity>(GetTableName<TEntity>());
-            var filter = Query.Deserialize<TEntity>(conditions);
+            var filter = MongoDB.Query.Deserialize<TEntity>(conditions);
 
             IAsyncCursor<TResult> cursor = null;
 
@@ -552,7 +549,7 @@ namespace VelraTro.DataAccess.MongoDB
                 conditions = "{}";
             }
 
-            var filter = Query.Deserialize<TEntity>(conditions);
+            var filter = MongoDB.Query.Deserialize<TEntity>(conditions);
             // The total is counted with the same filter before paging, so it is the size of the
             // whole result, not of this page.
             var total = _clientSession != null
@@ -858,14 +855,14 @@ namespace VelraTro.DataAccess.MongoDB
             // A JSON round trip turns any object, including anonymous ones, into a name-to-value
             // map.
             var jstr = JsonSerializer.Serialize(updateParameters);
-            var fields = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(jstr);
+            var fields = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jstr);
             // The update starts from an empty document, and each matching field adds a Set.
             global::MongoDB.Driver.UpdateDefinition<T> update = new BsonDocument();
             // Only names that exactly match a public property of T (case-sensitive dictionary
             // lookup) become $set fields. Other names are ignored.
             foreach (var item in typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(e => fields.ContainsKey(e.Name)))
             {
-                update = update.Set(item.Name, (object)fields[item.Name]);
+                update = update.Set(item.Name, fields[item.Name].Deserialize(item.PropertyType));
             }
 
             var filter = BuildFilterDefinition<T>(whereConditions);
@@ -881,11 +878,11 @@ namespace VelraTro.DataAccess.MongoDB
             await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
             var jstr = JsonSerializer.Serialize(updateParameters);
-            var fields = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(jstr);
+            var fields = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jstr);
             global::MongoDB.Driver.UpdateDefinition<T> update = new BsonDocument();
             foreach (var item in typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(e => fields.ContainsKey(e.Name)))
             {
-                update = update.Set(item.Name, (object)fields[item.Name]);
+                update = update.Set(item.Name, fields[item.Name].Deserialize(item.PropertyType));
             }
 
             var result = _clientSession != null

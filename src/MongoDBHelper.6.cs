@@ -14,10 +14,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using VelraTro.Common;
-using VelraTro.DataAccess.Core;
-using VelraTro.DataAccess.MongoDB.Internal.Models;
 using VelraTro.Model;
-using VelraTro.DataAccess.Interface.Exceptions;
 using VelraTro.MongoDB.Core;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -256,62 +253,10 @@ namespace VelraTro.DataAccess.MongoDB
         /// </summary>
         /// <typeparam name="TEntity">实体类型</typeparam>
         /// <typeparam name="TResult">返回结果类型</typeparam>
-        public virtual async Task<IEnumerable<TResult>> GetListAsync<TEntity, TResult>(int count, string orderby, string conditions, object parameters, CancellationToken cancellationToken = default)
-        {
-            await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-
-            var collection = _database.GetCollection<TEntity>(GetTableName<TEntity>());
-
-            //扩展参数，替换Conditions
-            if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
-            {
-                // RouteValueDictionary turns the members of an object (for example an anonymous
-                // object) into name/value pairs.
-                using var enumerator = new RouteValueDictionary(parameters).GetEnumerator();
-                while (enumerator.MoveNext())
-                {
-                    var kvp = enumerator.Current;
-                    if (kvp.Value != null)
-                    {
-                        // Each @name is replaced by the value's JSON form. For example, { name =
-                        // "a" } turns {Name:@name} into {Name:"a"}. Null values leave their
-                        // placeholder in place.
-                        conditions = conditions.Replace($"@{kvp.Key}", kvp.Value.ToJson());
-                    }
-                }
-            }
-
-            if (string.IsNullOrWhiteSpace(conditions))
-            {
-                // A blank condition becomes the empty filter, which matches every document.
-                conditions = @"{}";
-            }
-
-            //如果返回结果集和类型相同，则返回结果集包含所有字段
-            if (typeof(TEntity).Equals(typeof(TResult)))
-            {
-                // When the result type is the entity type, no projection is applied and all fields
-                // are returned.
-                return _clientSession != null ? (await collection.FindAsync<TResult>(_clientSession, conditions, null, cancellationToken).ConfigureAwait(false)).ToList(cancellationToken) : (await collection.FindAsync<TResult>(conditions, null, cancellationToken).ConfigureAwait(false)).ToList(cancellationToken);
-            }
-            else
-            {
-                // For other result types, only the fields produced by GetProjection are returned.
-                var findOptions = new FindOptions<TEntity, TResult> { Projection = GetProjection<TEntity, TResult>() };
-
-                return _clientSession != null ? (await collection.FindAsync<TResult>(_clientSession, conditions, findOptions, cancellationToken).ConfigureAwait(false)).ToList(cancellationToken) : (await collection.FindAsync<TResult>(conditions, findOptions, cancellationToken).ConfigureAwait(false)).ToList(cancellationToken);
-            }
-        }
-
-        /// <summary>
-        /// 获取列表数据
-        /// </summary>
-        /// <typeparam name="TEntity">实体类型</typeparam>
-        /// <typeparam name="TResult">返回结果类型</typeparam>
         public virtual async Task<IEnumerable<TResult>> GetListAsync<TEntity, TResult>(object whereConditions, string orderby, int? top = null, CancellationToken cancellationToken = default)
         {
-            // When top is not given, -1 is passed as the count.
-            return await GetListAsync<TEntity, TResult>(top.HasValue ? top.Value : -1, orderby, string.Empty, whereConditions, cancellationToken).ConfigureAwait(false);
+            // When top is not given, 0 is passed as the count, which sets no limit.
+            return await GetListAsync<TEntity, TResult>(top.HasValue ? top.Value : 0, orderby, whereConditions, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         #endregion
     }

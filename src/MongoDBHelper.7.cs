@@ -1,5 +1,4 @@
 using VelraTro.Common;
-using VelraTro.DataAccess.MongoDB.cap;
 using VelraTro.Model;
 using VelraTro.MongoDB.Core;
 using Microsoft.Extensions.DependencyInjection;

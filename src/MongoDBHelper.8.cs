@@ -139,39 +139,5 @@ namespace VelraTro.DataAccess.MongoDB
 
             return new PagedList<TResult>(null, count, pageSize, pageIndex);
         }
-
-        public async Task<bool> LogicDeleteAsync<T>(object id, object userId, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            var dict = new Dictionary<string, object>();
-            // T needs a public parameterless constructor; a fresh instance is used only to find
-            // out which flag and audit property names the type has.
-            var rvd = new RouteValueDictionary(Activator.CreateInstance<T>());
-            // Every delete flag the type has is set to true, so a type with both IsDel and
-            // IsDeleted gets both updated.
-            if (rvd.ContainsKey("IsDel")) { dict.Add("IsDel", true); }
-            if (rvd.ContainsKey("IsDeleted")) { dict.Add("IsDeleted", true); }
-            if (rvd.ContainsKey("IsDelete")) { dict.Add("IsDelete", true); }
-            // The user is recorded only when userId is a non-blank string; any other type is
-            // ignored.
-            if (userId.HasVal() && userId is string && !string.IsNullOrWhiteSpace(userId.ToString()) && rvd.ContainsKey("Mby")) { dict.Add("Mby", userId); }
-            if (userId.HasVal() && userId is string && !string.IsNullOrWhiteSpace(userId.ToString()) && rvd.ContainsKey("ModifyBy")) { dict.Add("ModifyBy", userId); }
-
-            var update = BuildUpdateDefinition<T>(dict);
-            // If the type has none of these properties, no update is built and the method returns
-            // false without touching the database.
-            if (update.HasVal())
-            {
-                var filter = GetIdFilter<T>(id);
-                // The transaction is started before the update so that the write runs on the
-                // session checked on the next lines.
-                await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-                var collection = _database.GetCollection<T>(GetTableName<T>());
-                var result = null != _clientSession ? await collection.UpdateOneAsync(_clientSession, filter, update, null, cancellationToken).ConfigureAwait(false) : await collection.UpdateOneAsync(filter, update, null, cancellationToken).ConfigureAwait(false);
-                // Success needs an acknowledged write that actually changed a document, so a
-                // missing id or a record already flagged gives false.
-                return result.IsAcknowledged && result.ModifiedCount > 0;
-            }
-            return false;
-        }
     }
 }

@@ -1,8 +1,5 @@
 using DotNetCore.CAP;
 using VelraTro.Common.Database;
-using VelraTro.Common.System;
-using VelraTro.DataAccess.Lambda;
-using VelraTro.DataAccess.Records;
 using VelraTro.Model;
 using VelraTro.MongoDB.Core;
 using Microsoft.AspNetCore.Routing;
@@ -169,9 +166,9 @@ namespace VelraTro.DataAccess.MongoDB
                 var collection = _database.GetCollection<TResult>(GetTableName<TEntity>());
                 if (_clientSession == null)
                 {
-                    return collection.Find(conditions).Sort(orderBy).Limit(size).ToList();
+                    return collection.Find(conditions).Sort(orderBy.HasVal() ? orderBy : null).Limit(size).ToList();
                 }
-                return collection.Find(_clientSession, conditions).Sort(orderBy).Limit(size).ToList();
+                return collection.Find(_clientSession, conditions).Sort(orderBy.HasVal() ? orderBy : null).Limit(size).ToList();
             }
 
             var collection2 = _database.GetCollection<TEntity>(GetTableName<TEntity>());
