@@ -125,7 +125,7 @@ namespace VelraTro.DataAccess.MongoDB.Tests
         {
             var syncOutbox = new OutboxTransaction();
             var (sync, _) = InTransaction(s => s.AddSingleton<CapTransactionBase>(syncOutbox));
-            Assert.True(sync.Exists<Person>(new { }) == false);
+            sync.BeginTransaction();
             sync.Update<Person>(new { Age = 1 }, new { Id = 1L });
             sync.Commit();
             Assert.Equal("Commit", syncOutbox.Finished);
