@@ -32,11 +32,11 @@ namespace VelraTro.DataAccess.MongoDB
         {
             var projections = new List<global::MongoDB.Driver.ProjectionDefinition<TEntity>>();
             var type = typeof(TEntity);
-            var properyFields = fieldNames.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var properyFields = fieldNames.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             foreach (var propery in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
             {
-                // Field names are matched case-insensitively against property names. Empty entries
-                // from repeated commas are dropped by the split.
+                // Field names are matched case-insensitively against property names. The split trims
+                // each name and drops empty entries from repeated commas.
                 if (properyFields.Contains(propery.Name, StringComparer.OrdinalIgnoreCase))
                 {
                     projections.Add(global::MongoDB.Driver.Builders<TEntity>.Projection.Include(propery.Name));

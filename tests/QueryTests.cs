@@ -44,7 +44,9 @@ namespace VelraTro.DataAccess.MongoDB.Tests
             Assert.Equal(new long[] { 4, 1 }, Ids(names));
             Assert.Equal("Dan", names[0].Name);
             Assert.Equal(new long[] { 1, 3 }, Ids(db.GetList<Person, Person>(5, "", "{Age: @age}", new { age = 30 }).OrderBy(e => e.Id)));
-            Assert.Equal(new long[] { 1 }, Ids(await db.GetListAsync<Person, PersonName>("{Name:@Name}", new { Name = "Ann" })));
+            var asyncNames = (await db.GetListAsync<Person, PersonName>("{Name:@Name}", new { Name = "Ann" })).ToList();
+            Assert.Equal(new long[] { 1 }, Ids(asyncNames));
+            Assert.Equal("Ann", asyncNames[0].Name);
             Assert.Equal(new long[] { 4, 1 }, Ids(await db.GetListAsync<Person, Person>(2, "Age desc, _id", "{Age: {$gte: @age}}", new { age = 30 })));
             Assert.Equal(new long[] { 3, 1 }, Ids(await db.GetListTopAsync<Person, Person>(new { age = 30 }, "{Age: @age}", "{_id:-1}", 5)));
         }
@@ -173,10 +175,13 @@ namespace VelraTro.DataAccess.MongoDB.Tests
         {
             var db = await Seeded();
 
-            var person = Assert.Single(db.Query<Person>("Name", new { Id = 4L }));
-            Assert.Equal("Dan", person.Name);
-            Assert.Equal(0, person.Age);
-            Assert.Equal(5, db.Query<Person>(null).Count());
+            await db.InsertAsync<long, Person>(new Person { Id = 6, Name = "Fay", Age = 50 });
+
+            var person = Assert.Single(db.Query<Person>("Name, Age", new { Id = 6L }));
+            Assert.Equal("Fay", person.Name);
+            Assert.Equal(50, person.Age);
+            Assert.Equal(default, person.CreateTime);
+            Assert.Equal(6, db.Query<Person>(null).Count());
         }
 
         [Fact]
