@@ -41,15 +41,15 @@ namespace VelraTro.DataAccess.MongoDB
     public static class RouteValue
     {
         /// <summary>
-        /// Replaces each "@name" in the text with the JSON form of the parameter's value. Null
-        /// values are skipped, and a null param leaves the text as it is.
+        /// Replaces each "@name" in the text, longest name first, with the JSON form of the
+        /// parameter's value, or null. A null param leaves the text as it is.
         /// </summary>
         public static string Format(string text, object param)
         {
             if (param == null) return text;
-            foreach (var item in new RouteValueDictionary(param))
+            foreach (var item in new RouteValueDictionary(param).OrderByDescending(e => e.Key.Length))
             {
-                if (item.Value != null) text = text.Replace("@" + item.Key, item.Value.ToJson());
+                text = text.Replace("@" + item.Key, item.Value?.ToJson() ?? "null");
             }
             return text;
         }

@@ -35,18 +35,13 @@ namespace VelraTro.DataAccess.MongoDB
             {
                 if (paramters != null && !string.IsNullOrWhiteSpace(conditions))
                 {
-                    foreach (var param in new RouteValueDictionary(paramters))
+                    foreach (var param in new RouteValueDictionary(paramters).OrderByDescending(e => e.Key.Length))
                     {
-                        // Null parameters are left unreplaced, so their "@Name" text stays in the
-                        // filter string as written.
-                        if (param.Value != null)
-                        {
-                            // Each "@Name" placeholder is replaced by the value's JSON text, so a
-                            // string becomes a quoted literal and a number stays bare. Replacement
-                            // is plain text: "@Id" also matches inside "@IdList", so a longer name
-                            // sharing a prefix is corrupted if the shorter one is replaced first.
-                            conditions = conditions.Replace($"@{param.Key}", param.Value.ToJson());
-                        }
+                        // Each "@Name" placeholder is replaced by the value's JSON text, so a
+                        // string becomes a quoted literal, a number stays bare and null becomes
+                        // null. Replacement is plain text: "@Id" also matches inside "@IdList", so
+                        // longer names are replaced first, as Count does.
+                        conditions = conditions.Replace($"@{param.Key}", param.Value?.ToJson() ?? "null");
                     }
                 }
 

@@ -75,20 +75,16 @@ namespace VelraTro.DataAccess.MongoDB
 
             var collection = _database.GetCollection<T>(GetTableName<T>());
 
-            // Placeholders are substituted by plain text replacement, so a key that is a prefix of
-            // another (@id and @idx) can rewrite part of the longer one; null values are skipped
-            // and leave their placeholder in the filter.
+            // Placeholders are substituted by plain text replacement, longest key first, so a key
+            // that is a prefix of another (@id and @idx) cannot rewrite part of the longer one.
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
                 var obj = new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters);
-                foreach (var item in obj)
+                foreach (var item in obj.OrderByDescending(e => e.Key.Length))
                 {
-                    if (item.Value != null)
-                    {
-                        // Each value is written as JSON, so a string 5 becomes "5" and an integer
-                        // 5 stays 5 inside the filter text.
-                        conditions = conditions.Replace($"@{item.Key}", item.Value.ToJson());
-                    }
+                    // Each value is written as JSON, so a string 5 becomes "5", an integer 5 stays
+                    // 5 and null becomes null inside the filter text.
+                    conditions = conditions.Replace($"@{item.Key}", item.Value?.ToJson() ?? "null");
                 }
             }
 
@@ -315,9 +311,10 @@ namespace VelraTro.DataAccess.MongoDB
             }
             catch (Exception ex)
             {
-                // Errors are logged but not rethrown so that the finally block always releases the
-                // outbox transaction and the session.
+                // Errors are logged and rethrown, so a failed commit is not taken for saved work;
+                // the finally block still releases the outbox transaction and the session.
                 _logger.LogError(ex, "处置资源时发生错误: {ErrorMessage}", ex.Message);
+                throw;
             }
             finally
             {

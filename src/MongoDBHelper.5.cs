@@ -118,17 +118,17 @@ namespace VelraTro.DataAccess.MongoDB
 
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters))
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
-                    // A null parameter is skipped, so its "@key" placeholder stays in the
-                    // condition text unchanged.
+                    // A null parameter's "@key" placeholder becomes null.
                     if (item.Value == null)
                     {
+                        conditions = conditions.Replace("@" + item.Key, "null");
                         continue;
                     }
                     // Substitution is plain text replacement of "@" + key with the value's JSON
-                    // form. If one key is a prefix of another, the shorter key also rewrites part
-                    // of the longer placeholder.
+                    // form. Longer keys go first, so a key that is a prefix of another cannot
+                    // rewrite part of the longer placeholder.
                     conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
                 }
             }
@@ -218,10 +218,11 @@ namespace VelraTro.DataAccess.MongoDB
         {
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters))
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
                     if (item.Value == null)
                     {
+                        conditions = conditions.Replace("@" + item.Key, "null");
                         continue;
                     }
                     conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
@@ -302,10 +303,11 @@ namespace VelraTro.DataAccess.MongoDB
 
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters))
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
                     if (item.Value == null)
                     {
+                        conditions = conditions.Replace("@" + item.Key, "null");
                         continue;
                     }
 
@@ -313,17 +315,15 @@ namespace VelraTro.DataAccess.MongoDB
                        && string.Equals(item.Value.GetType().FullName, "System.String"))
                     {
                         // A string parameter whose name matches an entity property or BsonElement
-                        // name is replaced only in the exact form {Key:@Key}, with no spaces. For
-                        // example, {Name:@Name} with "abc" becomes {Name:"abc"}. Any other
-                        // occurrence of @Name in the text is left as it is.
-                        conditions = conditions.Replace($"{{{item.Key}:@{item.Key}}}", $"{{{item.Key}:{item.Value.ToJson()}}}");
+                        // name is replaced wherever "@" + key appears, so {Name:@Name, Age:5} with
+                        // "abc" becomes {Name:"abc", Age:5}.
+                        conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
                     }
                     else
                     {
                         // Other parameters are replaced wherever "@" + key appears as plain text.
-                        // If one key is a prefix of another (for example @Id and @IdList), the
-                        // shorter key also rewrites the start of the longer placeholder, so the
-                        // enumeration order matters.
+                        // Longer keys go first, so a key that is a prefix of another (for example
+                        // @Id and @IdList) cannot rewrite the start of the longer placeholder.
                         conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
                     }
                 }
@@ -429,17 +429,18 @@ namespace VelraTro.DataAccess.MongoDB
 
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters))
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
                     if (item.Value == null)
                     {
+                        conditions = conditions.Replace("@" + item.Key, "null");
                         continue;
                     }
 
                     if (GetEntityPropertyNames<TEntity>().Contains(item.Key)
                         && string.Equals(item.Value.GetType().FullName, "System.String"))
                     {
-                        conditions = conditions.Replace($"{{{item.Key}:@{item.Key}}}", $"{{{item.Key}:{item.Value.ToJson()}}}");
+                        conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
                     }
                     else
                     {
@@ -525,17 +526,18 @@ namespace VelraTro.DataAccess.MongoDB
 
             if (paramters != null && !string.IsNullOrWhiteSpace(conditions))
             {
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(paramters))
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(paramters).OrderByDescending(e => e.Key.Length))
                 {
                     if (item.Value == null)
                     {
+                        conditions = conditions.Replace("@" + item.Key, "null");
                         continue;
                     }
 
                     if (GetEntityPropertyNames<TEntity>().Contains(item.Key)
                         && string.Equals(item.Value.GetType().FullName, "System.String"))
                     {
-                        conditions = conditions.Replace($"{{{item.Key}:@{item.Key}}}", $"{{{item.Key}:{item.Value.ToJson()}}}");
+                        conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
                     }
                     else
                     {
@@ -686,16 +688,17 @@ namespace VelraTro.DataAccess.MongoDB
         {
             await BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
+            // All entities in the batch share one timestamp, set as in the single insert whether
+            // or not CreateBy is.
+            var when = DateTime.Now;
+            foreach (var entity in entities) entity.CreateTime = when;
+
             if (typeof(T).GetCustomAttributes(true).FirstOrDefault(a => a is AttributeMap) is AttributeMap attributes
                 && attributes != null && cby != null && !string.IsNullOrWhiteSpace(attributes.CreateBy))
             {
-                // All entities in the batch share one timestamp. In this overload CreateTime is
-                // set only when the CreateBy condition above holds.
-                var when = DateTime.Now;
                 foreach (var entity in entities)
                 {
                     typeof(T).GetProperty(attributes.CreateBy).SetValue(entity, cby);
-                    entity.CreateTime = when;
                 }
             }
 

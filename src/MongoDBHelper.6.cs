@@ -170,8 +170,10 @@ namespace VelraTro.DataAccess.MongoDB
             }
             catch (Exception ex)
             {
-                // Errors are logged and not rethrown, so the cleanup in finally always runs.
+                // Errors are logged and rethrown, so a failed commit is not taken for saved work;
+                // the cleanup in finally still runs.
                 _logger.LogError(ex, "处置资源时发生错误: {ErrorMessage}", ex.Message);
+                throw;
             }
             finally
             {

@@ -145,11 +145,10 @@ namespace VelraTro.DataAccess.MongoDB
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
                 // This uses the same "@name" to JSON text substitution as the paged query.
-                // Null-valued parameters stay unreplaced.
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters))
+                // Null-valued parameters become null.
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
-                    if (item.Value != null)
-                        conditions = conditions.Replace($"@{item.Key}", item.Value.ToJson());
+                    conditions = conditions.Replace($"@{item.Key}", item.Value?.ToJson() ?? "null");
                 }
             }
 
@@ -270,14 +269,13 @@ namespace VelraTro.DataAccess.MongoDB
             if (paramters != null && !string.IsNullOrWhiteSpace(conditions))
             {
                 // Each "@name" in the text is replaced by the JSON of the matching property, so
-                // {"age":{"$gte":@age}} with age = 5 becomes {"age":{"$gte":5}}. Replacement runs
-                // in property order and is plain text, so a key that is a prefix of another (@a
-                // and @ab) also rewrites the longer one. Null values are left as "@name" in the
-                // query text.
-                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(paramters))
+                // {"age":{"$gte":@age}} with age = 5 becomes {"age":{"$gte":5}}. Replacement is
+                // plain text and runs longest key first, so a key that is a prefix of another (@a
+                // and @ab) cannot rewrite the longer one. Null values become null in the query
+                // text.
+                foreach (var item in new Microsoft.AspNetCore.Routing.RouteValueDictionary(paramters).OrderByDescending(e => e.Key.Length))
                 {
-                    if (item.Value != null)
-                        conditions = conditions.Replace($"@{item.Key}", item.Value.ToJson());
+                    conditions = conditions.Replace($"@{item.Key}", item.Value?.ToJson() ?? "null");
                 }
             }
 
@@ -309,7 +307,9 @@ namespace VelraTro.DataAccess.MongoDB
                 return cursor?.ToList();
             });
 
-            // load record count
+            // load record count, once the page query is done: the client session, when present,
+            // is not thread-safe, so the two must not use it at the same time.
+            await recordsTask.ConfigureAwait(false);
             var recordCountTask = Task.Run(async () =>
             {
                 // The driver returns a long count, and the cast to int overflows silently above
@@ -320,8 +320,7 @@ namespace VelraTro.DataAccess.MongoDB
                     : (await collection.CountDocumentsAsync(conditions, null, cancellationToken).ConfigureAwait(false)));
             });
 
-            // Only the count is awaited here; the page query is awaited in the next statement.
-            // Both tasks share the same collection and, when present, the same client session.
+            // The page query has finished; its result is read in the next statement.
             record = await recordCountTask.ConfigureAwait(false);
 
             // A null page result is replaced by an empty list, so PagedList always gets a list.

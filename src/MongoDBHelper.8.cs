@@ -33,17 +33,12 @@ namespace VelraTro.DataAccess.MongoDB
                     // Each public property of the parameter object becomes a key, and every "@Key"
                     // in the filter text is replaced by the JSON form of its value.
                     var rvd = new RouteValueDictionary(paramters);
-                    foreach (var item in rvd)
+                    foreach (var item in rvd.OrderByDescending(e => e.Key.Length))
                     {
-                        // A null value is not substituted, so its "@Key" placeholder stays in the
-                        // filter text as written.
-                        if (null != item.Value)
-                        {
-                            // Replace is plain text matching, so a key that is a prefix of another
-                            // key (for example "@Id" and "@IdList") also rewrites part of the
-                            // longer placeholder.
-                            conditions = conditions.Replace($"@{item.Key}", item.Value.ToJson());
-                        }
+                        // A null value becomes null. Replace is plain text matching, so longer keys
+                        // go first: a key that is a prefix of another key (for example "@Id" and
+                        // "@IdList") would otherwise rewrite part of the longer placeholder.
+                        conditions = conditions.Replace($"@{item.Key}", item.Value?.ToJson() ?? "null");
                     }
                 }
 

@@ -68,17 +68,14 @@ namespace VelraTro.DataAccess.MongoDB
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
                 // RouteValueDictionary turns the properties of an anonymous object into key/value
-                // pairs. For example, new { id = 5 } yields the pair ("id", 5).
-                foreach (var item in new RouteValueDictionary(parameters))
+                // pairs. For example, new { id = 5 } yields the pair ("id", 5). Longer names are
+                // replaced first, so "@id" cannot rewrite part of "@idList".
+                foreach (var item in new RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
-                    if (item.Value != null)
-                    {
-                        // Each "@name" placeholder is replaced with the JSON form of its value, so
-                        // strings arrive quoted. For example, with {name: @name} and name = "a",
-                        // the text becomes {name: "a"}. A null value is skipped, which leaves its
-                        // placeholder in the text as written.
-                        conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
-                    }
+                    // Each "@name" placeholder is replaced with the JSON form of its value, so
+                    // strings arrive quoted. For example, with {name: @name} and name = "a", the
+                    // text becomes {name: "a"}. A null value becomes null.
+                    conditions = conditions.Replace("@" + item.Key, item.Value?.ToJson() ?? "null");
                 }
             }
 
@@ -148,14 +145,11 @@ namespace VelraTro.DataAccess.MongoDB
             BeginTransaction();
             if (parameters != null && !string.IsNullOrWhiteSpace(conditions))
             {
-                foreach (var item in new RouteValueDictionary(parameters))
+                foreach (var item in new RouteValueDictionary(parameters).OrderByDescending(e => e.Key.Length))
                 {
-                    if (item.Value != null)
-                    {
-                        // Same substitution rule as the unsized overload. Values are JSON-encoded,
-                        // and null values leave their placeholder untouched.
-                        conditions = conditions.Replace("@" + item.Key, item.Value.ToJson());
-                    }
+                    // Same substitution rule as the unsized overload: longer names first, values
+                    // JSON-encoded, and null values written as null.
+                    conditions = conditions.Replace("@" + item.Key, item.Value?.ToJson() ?? "null");
                 }
             }
 

@@ -39,16 +39,16 @@ namespace VelraTro.DataAccess.MongoDB.Tests
         {
             var db = await Seeded();
 
-            Assert.Equal(new long[] { 2 }, Ids(db.GetList<Person, Person>("{Name: @name}", new { name = "Bob" })));
-            var names = db.GetList<Person, PersonName>(2, "{Age:-1}", "{Age: {$gte: @age}}", new { age = 30 }).ToList();
+            Assert.Equal(new long[] { 2 }, Ids(db.GetList<Person, Person>("{Name: @name, Mby: @nameBy}", new { name = "Bob", nameBy = (string)null })));
+            var names = db.GetList<Person, PersonName>(2, "{Age:-1}", "{Age: {$gte: @age, $lte: @ageMax}}", new { age = 30, ageMax = 40 }).ToList();
             Assert.Equal(new long[] { 4, 1 }, Ids(names));
             Assert.Equal("Dan", names[0].Name);
             Assert.Equal(new long[] { 1, 3 }, Ids(db.GetList<Person, Person>(5, "", "{Age: @age}", new { age = 30 }).OrderBy(e => e.Id)));
-            var asyncNames = (await db.GetListAsync<Person, PersonName>("{Name:@Name}", new { Name = "Ann" })).ToList();
+            var asyncNames = (await db.GetListAsync<Person, PersonName>("{Name:@Name, Age:@Age}", new { Name = "Ann", Age = 30 })).ToList();
             Assert.Equal(new long[] { 1 }, Ids(asyncNames));
             Assert.Equal("Ann", asyncNames[0].Name);
-            Assert.Equal(new long[] { 4, 1 }, Ids(await db.GetListAsync<Person, Person>(2, "Age desc, _id", "{Age: {$gte: @age}}", new { age = 30 })));
-            Assert.Equal(new long[] { 3, 1 }, Ids(await db.GetListTopAsync<Person, Person>(new { age = 30 }, "{Age: @age}", "{_id:-1}", 5)));
+            Assert.Equal(new long[] { 4, 1 }, Ids(await db.GetListAsync<Person, Person>(2, "Age desc, _id", "{Age: {$gte: @age, $lte: @ageMax}}", new { age = 30, ageMax = 40 })));
+            Assert.Equal(new long[] { 3, 1 }, Ids(await db.GetListTopAsync<Person, Person>(new { age = 30, ageBy = (string)null }, "{Age: @age, Mby: @ageBy}", "{_id:-1}", 5)));
         }
 
         [Fact]
@@ -104,13 +104,13 @@ namespace VelraTro.DataAccess.MongoDB.Tests
             var db = await Seeded();
             var pages = new dynamic[]
             {
-                db.GetPaged<Person, Person>(2, 2, "{Age: {$gte: @age}}", "{_id:1}", new { age = 0 }),
+                db.GetPaged<Person, Person>(2, 2, "{Age: {$gte: @age, $lte: @ageMax}}", "{_id:1}", new { age = 0, ageMax = 40 }),
                 db.GetPaged<Person, PersonName>(2, 2, new { }, "{_id:1}"),
                 db.GetPaged<Person, Person>(2, 2, p => p.Age > 0, "{_id:1}"),
-                await db.GetPagedAsync<Person, Person>(2, 2, "{Age: {$gte: @age}}", "_id", new { age = 0 }),
+                await db.GetPagedAsync<Person, Person>(2, 2, "{Age: {$gte: @age, $lte: @ageMax}}", "_id", new { age = 0, ageMax = 40 }),
                 await db.GetPagedAsync<Person, PersonName>(2, 2, new { }, "{_id:1}"),
                 await db.GetPagedAsync<Person, Person>(2, 2, p => p.Age > 0, "_id asc"),
-                await db.PagedListAsync<Person, Person>("{Age: {$gte: @age}}", new { age = 0 }, 2, 2, "{_id:1}"),
+                await db.PagedListAsync<Person, Person>("{Age: {$gte: @age, $lte: @ageMax}}", new { age = 0, ageMax = 40 }, 2, 2, "{_id:1}"),
                 await db.PagedListAsync<Person, PersonName>(new { }, 2, 2, "{_id:1}"),
                 await db.PagedListAsync<Person, Person>(p => p.Age > 0, 2, 2, "{_id:1}"),
             };
@@ -121,7 +121,7 @@ namespace VelraTro.DataAccess.MongoDB.Tests
                 Assert.Equal(5, (int)page.RecordCount);
             }
 
-            var paged = await db.GetPagedListAsync<Person, PersonName>("{Age: @age}", new { age = 30 }, 2, 1, "{_id:1}");
+            var paged = await db.GetPagedListAsync<Person, PersonName>("{Age: @age, Mby: @ageBy}", new { age = 30, ageBy = (string)null }, 2, 1, "{_id:1}");
             Assert.Equal(new long[] { 3 }, Ids(paged.Items));
             Assert.Equal(2, paged.RecordCount);
             Assert.Empty((await db.GetPagedAsync<Person, Person>(1, 2, new { Age = 99 }, null)).Items);
@@ -148,10 +148,10 @@ namespace VelraTro.DataAccess.MongoDB.Tests
         {
             var db = await Seeded();
 
-            Assert.Equal(3, db.Count<Person>("{Age: {$gte: @age}}", new { age = 30 }));
+            Assert.Equal(3, db.Count<Person>("{Age: {$gte: @age, $lte: @ageMax}}", new { age = 30, ageMax = 40 }));
             Assert.Equal(2, db.Count<Person>(new { Age = 30 }));
             Assert.Equal(4, db.Count<Person>(p => p.Age > 20));
-            Assert.Equal(3, await db.CountAsync<Person>("{Age: {$gte: @age}}", new { age = 30 }));
+            Assert.Equal(3, await db.CountAsync<Person>("{Age: {$gte: @age}, Mby: @ageBy}", new { age = 30, ageBy = (string)null }));
             Assert.Equal(2, await db.CountAsync<Person>(new { Age = 30 }));
             Assert.Equal(4, await db.CountAsync<Person>(p => p.Age > 20));
 
@@ -199,7 +199,7 @@ namespace VelraTro.DataAccess.MongoDB.Tests
             Assert.Empty(await db.QueryAsync<Person>("{delete: 'Person', deletes: [{q: {_id: 9}, limit: 1}]}"));
             Assert.Null(db.Get<long, Person, Person>(9L));
 
-            Assert.Equal(3L, Assert.Single(await db.QueryAsync<long>("{count: 'Person', query: {Age: {$gte: @age}}}", new { age = 30 })));
+            Assert.Equal(3L, Assert.Single(await db.QueryAsync<long>("{count: 'Person', query: {Age: {$gte: @age, $lte: @ageMax}}}", new { age = 30, ageMax = 40 })));
             var total = Assert.Single(await db.QueryAsync<BsonDocument>("{aggregate: 'Person', pipeline: [{$group: {_id: null, total: {$sum: '$Age'}}}], cursor: {}}"));
             Assert.Equal(145, total["total"].ToInt32());
             Assert.Null(await db.QueryAsync<Person>("{ping: 1}"));

@@ -91,14 +91,19 @@ namespace VelraTro.DataAccess.MongoDB.Tests
         [InlineData(true, null, 1)]
         [InlineData(true, "NotRollBack", 1)]
         [InlineData(true, "Failure", 0)]
+        [InlineData(false, "Aborted", 0)]
+        [InlineData(true, "Aborted", 0)]
         public async Task DisposeCommitsUnlessTheContextHoldsAFailure(bool async, string exception, int expected)
         {
             var (db, context) = InTransaction();
             await db.InsertAsync<long, Person>(new Person { Id = 1 });
-            context.Exception = exception == null ? null : exception == "NotRollBack" ? new NotRollBackException("kept") : new InvalidOperationException("failed");
+            context.Exception = exception is null or "Aborted" ? null : exception == "NotRollBack" ? new NotRollBackException("kept") : new InvalidOperationException("failed");
+            // A commit that fails at disposal is reported to the caller.
+            if (exception == "Aborted") ((IClientSessionHandle)db.Transaction).AbortTransaction();
 
-            if (async) await db.DisposeAsync(); else db.Dispose();
+            var failure = await Record.ExceptionAsync(async () => { if (async) await db.DisposeAsync(); else db.Dispose(); });
 
+            Assert.Equal(exception == "Aborted", failure is InvalidOperationException);
             Assert.Equal(expected, Committed());
             Assert.True(db.IsDisposed);
             Assert.Throws<ObjectDisposedException>(() => db.Count<Person>(new { }));

@@ -56,13 +56,14 @@ namespace VelraTro.DataAccess.MongoDB.Tests
             Assert.Equal(7L, await db.InsertAsync<long, Order>(new Order { Id = 7, Title = "one" }, "ann"));
             await db.InsertAsync<long, Order>(new[] { new Order { Id = 8 }, new Order { Id = 9 } }, "bob");
             await db.InsertAsync<long, Person>(new Person { Id = 1 }, "ann");
+            await db.InsertAsync<long, Person>(new[] { new Person { Id = 2 } });
 
             var one = db.Get<long, Order, Order>(7L);
             Assert.Equal("ann", one.CreateBy);
             Assert.True(one.CreateTime > before);
             Assert.All(db.GetList<Order, Order>(p => p.Id > 7), o => Assert.Equal("bob", o.CreateBy));
             Assert.All(db.GetList<Order, Order>(p => p.Id > 7), o => Assert.True(o.CreateTime > before));
-            Assert.True(db.Get<long, Person, Person>(1L).CreateTime > before);
+            Assert.All(db.GetList<Person, Person>(p => p.Id > 0), p => Assert.True(p.CreateTime > before));
         }
 
         [Fact]
@@ -128,7 +129,7 @@ namespace VelraTro.DataAccess.MongoDB.Tests
             Assert.False(db.Delete<Person>(1L));
             Assert.Equal(4, db.Count<Person>(new { }));
 
-            Assert.True(await db.DeleteAsync<Person>("{Age: @age}", new { age = 9 }));
+            Assert.True(await db.DeleteAsync<Person>("{Age: @age, Mby: @ageMby}", new { age = 9, ageMby = (string)null }));
             Assert.Equal(0, db.Count<Person>(new { }));
         }
 
